@@ -1358,7 +1358,7 @@ namespace Baserow.Net.Services
         }
 
        
-        public async Task<(BaserowTable? table, List<BaserowField> fields)> GetTableSchemaAsync(int tableId)
+        public async Task<(BaserowTable? Table, List<BaserowField> Fields)> GetTableSchemaAsync(int tableId)
         {
             // Both requests start before either is awaited, so they run concurrently.
             var tableTask = GetTableAsync(tableId);
