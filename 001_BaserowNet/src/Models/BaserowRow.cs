@@ -12,9 +12,9 @@ public class BaserowRow : Dictionary<string, object?>
     /// </summary>
     public int Id
     {
-        // A missing key gives 0. Convert.ToInt32 handles boxed numbers and numeric strings, but a
-        // JsonElement is not IConvertible and throws InvalidCastException.
-        get => ContainsKey("id") ? Convert.ToInt32(this["id"]) : 0;
+        // A missing key gives 0. A JsonElement from deserialization is read as a number; boxed
+        // numbers and numeric strings go through Convert.ToInt32.
+        get => ContainsKey("id") ? (this["id"] is JsonElement el ? el.GetInt32() : Convert.ToInt32(this["id"])) : 0;
         set => this["id"] = value;
     }
 
@@ -24,7 +24,7 @@ public class BaserowRow : Dictionary<string, object?>
     public DateTime CreatedOn
     {
         // A missing key gives DateTime.MinValue instead of throwing.
-        get => ContainsKey("created_on") ? Convert.ToDateTime(this["created_on"]) : DateTime.MinValue;
+        get => ContainsKey("created_on") ? ToDateTime(this["created_on"]) : DateTime.MinValue;
         set => this["created_on"] = value;
     }
 
@@ -33,9 +33,12 @@ public class BaserowRow : Dictionary<string, object?>
     /// </summary>
     public DateTime UpdatedOn
     {
-        get => ContainsKey("updated_on") ? Convert.ToDateTime(this["updated_on"]) : DateTime.MinValue;
+        get => ContainsKey("updated_on") ? ToDateTime(this["updated_on"]) : DateTime.MinValue;
         set => this["updated_on"] = value;
     }
+
+    private static DateTime ToDateTime(object? value) =>
+        value is JsonElement el ? el.GetDateTime() : Convert.ToDateTime(value);
 
     /// <summary>
     /// Gets a field value by name with type conversion.

@@ -629,9 +629,9 @@ public class AdminBaserowService
     {
         var authState = await _authStateProvider.GetAuthenticationStateAsync();
         var user = authState.User;
-        // Does not require authentication. A principal with neither the role nor an exact "true"
-        // claim gives false.
-        return user.IsInRole("Staff") || user.FindFirst("is_staff")?.Value == "true";
+        // Does not require authentication. A principal with neither the role nor a "true" claim
+        // (in any case, as bool.ToString() writes "True") gives false.
+        return user.IsInRole("Staff") || string.Equals(user.FindFirst("is_staff")?.Value, "true", StringComparison.OrdinalIgnoreCase);
     }
 
     public async Task<bool> IsCurrentUserWorkspaceAdminAsync()

@@ -116,7 +116,7 @@ namespace Baserow.Net.Services
                         method, endpoint, response.StatusCode, errorContent);
                     // The response body goes into both the log and the exception message, so
                     // callers see the server's error text.
-                    throw new HttpRequestException($"API-Fehler: {response.StatusCode} - {errorContent}");
+                    throw new HttpRequestException($"API-Fehler: {(int)response.StatusCode} ({response.StatusCode}) - {errorContent}");
                 }
 
                 var responseContent = await response.Content.ReadAsStringAsync();
@@ -1346,7 +1346,9 @@ namespace Baserow.Net.Services
             {
                 var values = fields.Select(field =>
                 {
-                    var value = row.ContainsKey(field.Name) ? row[field.Name]?.ToString() ?? "" : "";
+                    // Rows come without user_field_names, so each cell is keyed "field_{id}".
+                    var key = $"field_{field.Id}";
+                    var value = row.ContainsKey(key) ? row[key]?.ToString() ?? "" : "";
                     // Every value is quoted, and inner quotes are doubled: He said "hi" becomes
                     // "He said ""hi""". Null values and missing keys become "".
                     return $"\"{value.Replace("\"", "\"\"")}\"";

@@ -238,8 +238,8 @@ public class BaserowFieldMapper : IBaserowFieldMapper
                     var value = prop.GetValue(obj);
                     if (value != null)
                     {
-                        // Use the field ID as the key for the row data
-                        rawData.SetValue(baserowField.Id.ToString(), BaserowTypeConverter.ConvertToBaserowValue(value, baserowField.Type));
+                        // Use the "field_{id}" key that the rows of the API carry
+                        rawData.SetValue($"field_{baserowField.Id}", BaserowTypeConverter.ConvertToBaserowValue(value, baserowField.Type));
                     }
                 }
                 else
@@ -322,8 +322,8 @@ public class BaserowFieldMapper : IBaserowFieldMapper
 
         var result = new List<BaserowRow>();
         
-        // Create mapping from field ID (as string) to field name
-        var fieldIdToNameMapping = fields.ToDictionary(f => f.Id.ToString(), f => f.Name);
+        // Create mapping from the row key "field_{id}" to field name
+        var fieldIdToNameMapping = fields.ToDictionary(f => $"field_{f.Id}", f => f.Name);
         _logger?.LogTrace("Created field ID to name mapping with {MappingCount} entries", fieldIdToNameMapping.Count);
 
         foreach (var row in rawData)
@@ -525,7 +525,7 @@ public class BaserowFieldMapper : IBaserowFieldMapper
             // First try to find by field ID if specified
             if (attribute.FieldId.HasValue)
             {
-                // Lookup order is: "field_{id}" from the attribute, then the bare ID string of the
+                // Lookup order is: "field_{id}" from the attribute, then the "field_{id}" key of the
                 // field matched by name ignoring case, then the raw FieldName as a key. The first
                 // key present wins, even if its value is null.
                 var fieldIdKey = $"field_{attribute.FieldId.Value}";
@@ -541,11 +541,11 @@ public class BaserowFieldMapper : IBaserowFieldMapper
             baserowField = fieldMapping.Values.FirstOrDefault(f => f.Name.Equals(attribute.FieldName, StringComparison.OrdinalIgnoreCase));
             if (baserowField != null)
             {
-                fieldKey = baserowField.Id.ToString();
+                fieldKey = $"field_{baserowField.Id}";
                 if (rawData.ContainsKey(fieldKey))
                 {
-                    // This path matches rows keyed by bare IDs, e.g. "42", as produced by
-                    // MapToRawDataWithFieldIdSupport.
+                    // This path matches rows keyed "field_{id}", as the API returns them without
+                    // user_field_names.
                     return ConvertValue(rawData[fieldKey], targetType);
                 }
             }
