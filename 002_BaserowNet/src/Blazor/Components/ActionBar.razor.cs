@@ -38,6 +38,26 @@ namespace Baserow.Net.Blazor.Components
         // Nutzerdefinierte "Weitere" Aktionen
         [Parameter] public IEnumerable<FilterAction> MoreActions { get; set; } = new List<FilterAction>();
 
+        /// <summary>
+        /// The split-button items have no click handler of their own: the split button reports the
+        /// clicked item, and the item's Value picks the action. A click on the main part reports no
+        /// item and does nothing.
+        /// </summary>
+        private async Task OnMenuItemClick(Radzen.Blazor.RadzenSplitButtonItem? item)
+        {
+            switch (item?.Value)
+            {
+                case "search": await OnSearchClick.InvokeAsync(); break;
+                case "sort": await OnSortClick.InvokeAsync(); break;
+                case "filter": await OnFilterClick.InvokeAsync(); break;
+                case "clear": await OnClearClick.InvokeAsync(); break;
+                case string value when value.StartsWith("more:"):
+                    var action = MoreActions.FirstOrDefault(a => "more:" + a.Text == value);
+                    if (action != null) await action.OnClick.InvokeAsync();
+                    break;
+            }
+        }
+
         // Referenzen auf die Buttons im Template
         public Radzen.Blazor.RadzenButton searchButton;
         public Radzen.Blazor.RadzenButton sortButton;

@@ -15,7 +15,7 @@ namespace Baserow.Net.Blazor.Components
 
         private bool isPopupOpen = false;
         private DateTime? selectedDate;
-        private Radzen.Blazor.Rendering.Popup? popup;
+        private Radzen.Blazor.RadzenPopup? popup;
         private Radzen.Blazor.RadzenStack DateStack;
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace Baserow.Net.Blazor.Components
         [Parameter]
         public EventCallback<SelectOption?> OnSelectionChanged { get; set; }
 
-        private Popup? popup;
+        private RadzenPopup? popup;
         private RadzenBadge? statusBadge;
         private bool isPopupOpen = false;
         private string popupDirectionClass = "";
@@ -42,7 +42,7 @@ namespace Baserow.Net.Blazor.Components
             builder.CloseComponent();
             builder.AddMarkupContent(5, "\n\n");
 
-            builder.OpenComponent<Popup>(6);
+            builder.OpenComponent<RadzenPopup>(6);
             // popupDirectionClass is either empty or "open-upwards".
             builder.AddComponentParameter(7, "class", "status-popup " + popupDirectionClass);
             builder.AddComponentParameter(8, "Lazy", true);
@@ -67,7 +67,7 @@ namespace Baserow.Net.Blazor.Components
                 }));
                 popupContent.CloseComponent();
             }));
-            builder.AddComponentReferenceCapture(18, value => popup = (Popup)value);
+            builder.AddComponentReferenceCapture(18, value => popup = (RadzenPopup)value);
             builder.CloseComponent();
             builder.AddMarkupContent(19, "\n\n");
 

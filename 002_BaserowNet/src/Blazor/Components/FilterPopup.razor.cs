@@ -13,9 +13,9 @@ using System.Threading.Tasks;
 
 namespace Baserow.Net.Blazor.Components
 {
-    public partial class FilterPopup
+    public partial class FilterPopup : ComponentBase
     {
-        private Popup? popupRef;
+        private RadzenPopup? popupRef;
         private IEnumerable<string> _selectedValues = new List<string>();
 
         [Parameter]
@@ -106,7 +106,7 @@ namespace Baserow.Net.Blazor.Components
 </style>
 
 ");
-            builder.OpenComponent<Popup>(1);
+            builder.OpenComponent<RadzenPopup>(1);
             builder.AddComponentParameter(2, "Style", "width: 400px; max-width: 90vw;");
             // Stops clicks inside the popup from reaching parent elements.
             builder.AddEventStopPropagationAttribute(3, "onclick", true);
@@ -117,7 +117,7 @@ namespace Baserow.Net.Blazor.Components
             builder.AddAttribute(6, "ChildContent", new RenderFragment(RenderCard));
             // The capture number only needs to be unique and stable within this builder; it does
             // not have to follow 6.
-            builder.AddComponentReferenceCapture(42, value => popupRef = (Popup)value);
+            builder.AddComponentReferenceCapture(42, value => popupRef = (RadzenPopup)value);
             builder.CloseComponent();
         }
 

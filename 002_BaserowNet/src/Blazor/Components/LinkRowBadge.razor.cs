@@ -10,14 +10,14 @@ using System.Threading.Tasks;
 
 namespace Baserow.Net.Blazor.Components
 {
-    public partial class LinkRowBadge<TItem>
+    public partial class LinkRowBadge<TItem> : ComponentBase
     {
         /// <summary>
         /// The injected runtime is used only to measure space below the badge before the popup
         /// opens.
         /// </summary>
         [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
-        private Popup? popup;
+        private RadzenPopup? popup;
         private RadzenBadge? itemBadge;
         private string popupDirectionClass = "";
         /// <summary>
@@ -166,14 +166,14 @@ namespace Baserow.Net.Blazor.Components
             builder.AddComponentReferenceCapture(4, value => itemBadge = (RadzenBadge)value);
             builder.CloseComponent();
 
-            builder.OpenComponent<Popup>(6);
+            builder.OpenComponent<RadzenPopup>(6);
             // The class string is rebuilt each render, which is why TogglePopup changes
             // popupDirectionClass before showing the popup.
             builder.AddComponentParameter(7, "class", "linkrow-popup " + popupDirectionClass);
             // With Lazy set, the item list is not rendered until the popup is first opened.
             builder.AddComponentParameter(8, "Lazy", true);
             builder.AddAttribute(9, "ChildContent", new RenderFragment(RenderPopupContent));
-            builder.AddComponentReferenceCapture(22, value => popup = (Popup)value);
+            builder.AddComponentReferenceCapture(22, value => popup = (RadzenPopup)value);
             builder.CloseComponent();
 
             builder.AddMarkupContent(24, @"<style>

@@ -6,7 +6,7 @@ using Radzen.Blazor;
 
 namespace Baserow.Net.Blazor.Components;
 
-public partial class MobileSidebarContent
+public partial class MobileSidebarContent : ComponentBase
 {
     [Parameter]
     public RenderFragment? NavigationContent { get; set; }

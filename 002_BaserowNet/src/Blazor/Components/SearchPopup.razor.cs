@@ -10,7 +10,7 @@ namespace Baserow.Net.Blazor.Components;
 
 public partial class SearchPopup : ComponentBase
 {
-    private Popup popupRef = null!;
+    private RadzenPopup popupRef = null!;
     private RadzenTextBox searchInput = null!;
 
     private string _searchText = string.Empty;

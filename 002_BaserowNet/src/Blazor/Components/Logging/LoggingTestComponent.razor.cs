@@ -310,7 +310,7 @@ public class LoggingTestComponent : ComponentBase, IDisposable
         builder.OpenComponent<RadzenAlert>(0);
         builder.AddComponentParameter(1, "AlertStyle", AlertStyle.Info);
         builder.AddComponentParameter(2, "Variant", Variant.Flat);
-        builder.AddComponentParameter(3, "Shade", Shade.Lightest);
+        builder.AddComponentParameter(3, "Shade", Shade.Lighter);
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(alert =>
         {
             alert.OpenComponent<RadzenStack>(5);
