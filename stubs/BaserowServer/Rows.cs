@@ -197,7 +197,7 @@ public sealed partial class Store
                 {
                     var name = x is JsonObject o ? Json.Str(o["name"]) : Json.Str(x);
                     var file = name != null && Files.TryGetValue(name, out var sf) ? sf : throw ApiError.Bad($"The user file '{name}' does not exist.", "ERROR_USER_FILE_DOES_NOT_EXIST");
-                    return new FileRef(file.Name, (x as JsonObject)?["visible_name"] is JsonNode vn ? Json.Str(vn) ?? file.OriginalName : file.OriginalName);
+                    return new FileRef(file.Name, (x as JsonObject)?["visible_name"] is JsonNode vn && Json.Str(vn) is { Length: > 0 } given ? given : file.OriginalName);
                 }).ToList();
             case "multiple_collaborators":
                 var ws = Database(TableOrNull(f.TableId)!.DatabaseId).WorkspaceId;
@@ -259,7 +259,7 @@ public sealed partial class Store
     // ---------- reading cells ----------
     public JsonObject RowJson(Table t, Row r, bool names, HashSet<int>? only = null)
     {
-        var o = new JsonObject { ["id"] = r.Id, ["order"] = r.Order.ToString("F20", Json.Inv) };
+        var o = new JsonObject { ["id"] = r.Id, ["order"] = r.Order.ToString("F20", Json.Inv), ["created_on"] = Json.Iso(r.CreatedOn), ["updated_on"] = Json.Iso(r.UpdatedOn) };
         foreach (var f in FieldsOf(t)) if (only == null || only.Contains(f.Id)) o[names ? f.Name : $"field_{f.Id}"] = Value(f, r, 0);
         return o;
     }

@@ -1690,8 +1690,8 @@ namespace Baserow.Net.Services
                     {
                         try
                         {
-                            // Setze die Dateireferenzen
-                            property.SetValue(rowData, fileReferences);
+                            // Setze die Dateireferenzen, umgewandelt in den Typ der Property (z.B. List<FileReference>)
+                            property.SetValue(rowData, JsonSerializer.Deserialize(JsonSerializer.Serialize(fileReferences, _jsonOptions), property.PropertyType, _jsonOptions));
                             _logger?.LogDebug("Attached {FileCount} files to field {FieldName} in row", 
                                 fileReferences.Count, fieldName);
                         }
