@@ -126,7 +126,7 @@ namespace Baserow.Net.Blazor.Components;
 /// - RadzenSidebar mit Responsive=true
 /// - RadzenBody für Hauptinhalt
 /// - RadzenContentContainer mit Name="main"
-/// - RadzenNotification und RadzenDialog im Layout
+/// - RadzenComponents (Dialog-, Notification- und ContextMenu-Host) einmal im Layout
 /// - Subscribe auf OnThemeChanged Event für automatisches Theme-Re-Render
 /// </summary>
 public class BaserowLayoutWrapper : ComponentBase, IDisposable
@@ -173,6 +173,12 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
     /// </summary>
     [Inject]
     private ContextMenuService ContextMenuService { get; set; } = default!;
+
+    /// <summary>
+    /// RadzenTheme reads its Theme parameter only once; later themes are applied through this.
+    /// </summary>
+    [Inject]
+    private ThemeService ThemeService { get; set; } = default!;
 
     // ========================================================================
     // PARAMETERS
@@ -473,13 +479,6 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
             RenderHeader(layout);
             RenderSidebar(layout);
             RenderBody(layout);
-
-            // Rendered after header, sidebar and body inside RadzenLayout.
-            layout.OpenComponent<RadzenNotification>(127);
-            layout.CloseComponent();
-
-            layout.OpenComponent<RadzenDialog>(129);
-            layout.CloseComponent();
         }));
         builder.CloseComponent();
     }
@@ -710,6 +709,7 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
 
         // Get current theme from AppThemeService
         currentTheme = AppThemeService.CurrentTheme;
+        ThemeService.SetTheme(currentTheme);
 
         // Subscribe to authentication state changes
         AuthenticationStateProvider.AuthenticationStateChanged += async (task) =>
@@ -730,9 +730,10 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
     /// </summary>
     private void OnThemeChanged()
     {
-        // Copying CurrentTheme here is what feeds the RadzenTheme attribute and the dark CSS
-        // condition on the next render.
+        // Copying CurrentTheme here feeds the RadzenTheme attribute; RadzenTheme reads it only
+        // once, so the theme CSS itself changes through ThemeService.
         currentTheme = AppThemeService.CurrentTheme;
+        ThemeService.SetTheme(currentTheme);
         StateHasChanged();
     }
 

@@ -251,10 +251,10 @@ namespace Baserow.Net.Blazor.Logging
             }
             else
             {
-                // SelectOptions don't exist in Baserow - clear all caches
+                // SelectOptions don't exist in Baserow (or could not be loaded yet, e.g. before
+                // sign-in) - clear all caches, so the next call loads them again
                 await ClearSelectOptionsCache();
-                _cachedLogLevelOptions = new List<SelectOption>();
-                return _cachedLogLevelOptions;
+                return new List<SelectOption>();
             }
         }
 

@@ -34,7 +34,7 @@ public class TableRoutingService(
             if (claim.Value == tableId.ToString())
             {
                 // Extract table name from claim type (baserow_table_{tableName}_id)
-                return claim.Type.Replace("baserow_table_", "").Replace("_id", "");
+                return claim.Type["baserow_table_".Length..^"_id".Length];
             }
         }
         
@@ -57,8 +57,7 @@ public class TableRoutingService(
         
         foreach (var claim in tableClaims)
         {
-            // Names that contain "_id" are shortened here the same way as in GetTableNameAsync.
-            var tableName = claim.Type.Replace("baserow_table_", "").Replace("_id", "");
+            var tableName = claim.Type["baserow_table_".Length..^"_id".Length];
             // Claims whose value is not an integer are skipped; with a repeated name the last one
             // wins.
             if (int.TryParse(claim.Value, out var tableId))
