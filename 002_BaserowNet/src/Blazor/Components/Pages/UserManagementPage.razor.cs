@@ -92,8 +92,8 @@ public partial class UserManagementPage : ComponentBase
             workspaceMembers = await AdminService.GetWorkspaceMembersAsync(workspaceId);
             Logger.LogInformation($"Loaded {workspaceMembers.Count} workspace members");
 
-            // Load all users (for admin tasks)
-            if (isAuthorized)
+            // Load all users (for admin tasks); the admin user list is for staff only
+            if (isStaff)
             {
                 allUsers = await AdminService.GetUsersAsync(1, 100);
                 allUsersCount = allUsers.Count;
