@@ -69,48 +69,20 @@ public static class BaserowTypeConverter
     public static List<SelectOption> ConvertToSelectOptionList(JsonElement element) =>
         Items(element).Select(ConvertToSelectOption).OfType<SelectOption>().ToList();
 
-    public static FileReference? ConvertToFileReference(JsonElement element)
-    {
-        if (element.ValueKind == JsonValueKind.Array)
-        {
-            // A file field holds a list; the single form takes its first file.
-            return Items(element).Select(ConvertToFileReference).FirstOrDefault(f => f != null);
-        }
-
-        return element.ValueKind == JsonValueKind.Object
-            ? element.Deserialize<FileReference>(ReadOptions)
-            : null;
-    }
+    public static FileReference? ConvertToFileReference(JsonElement element) =>
+        OneOf(element, e => e.ValueKind == JsonValueKind.Object ? e.Deserialize<FileReference>(ReadOptions) : null);
 
     public static List<FileReference> ConvertToFileReferenceList(JsonElement element) =>
         Items(element).Select(ConvertToFileReference).OfType<FileReference>().ToList();
 
-    public static LinkRow? ConvertToLinkRow(JsonElement element)
-    {
-        if (element.ValueKind == JsonValueKind.Array)
-        {
-            return Items(element).Select(ConvertToLinkRow).FirstOrDefault(l => l != null);
-        }
-
-        return element.ValueKind is JsonValueKind.Object or JsonValueKind.Number
-            ? element.Deserialize<LinkRow>()
-            : null;
-    }
+    public static LinkRow? ConvertToLinkRow(JsonElement element) =>
+        OneOf(element, e => e.ValueKind is JsonValueKind.Object or JsonValueKind.Number ? e.Deserialize<LinkRow>() : null);
 
     public static List<LinkRow> ConvertToLinkRowList(JsonElement element) =>
         Items(element).Select(ConvertToLinkRow).OfType<LinkRow>().ToList();
 
-    public static CollaboratorReference? ConvertToCollaboratorReference(JsonElement element)
-    {
-        if (element.ValueKind == JsonValueKind.Array)
-        {
-            return Items(element).Select(ConvertToCollaboratorReference).FirstOrDefault(c => c != null);
-        }
-
-        return element.ValueKind == JsonValueKind.Object
-            ? element.Deserialize<CollaboratorReference>(ReadOptions)
-            : null;
-    }
+    public static CollaboratorReference? ConvertToCollaboratorReference(JsonElement element) =>
+        OneOf(element, e => e.ValueKind == JsonValueKind.Object ? e.Deserialize<CollaboratorReference>(ReadOptions) : null);
 
     public static List<CollaboratorReference> ConvertToCollaboratorReferenceList(JsonElement element) =>
         Items(element).Select(ConvertToCollaboratorReference).OfType<CollaboratorReference>().ToList();
@@ -129,6 +101,14 @@ public static class BaserowTypeConverter
             JsonValueKind.String => item.GetString() ?? string.Empty,
             _ => item.ToString()
         }).Where(s => s.Length > 0).ToList();
+
+    /// <summary>
+    /// Reads one reference; these fields hold a list, so the single form takes its first item.
+    /// </summary>
+    private static T? OneOf<T>(JsonElement element, Func<JsonElement, T?> read) where T : class =>
+        element.ValueKind == JsonValueKind.Array
+            ? Items(element).Select(read).FirstOrDefault(item => item != null)
+            : read(element);
 
     private static IEnumerable<JsonElement> Items(JsonElement element) =>
         element.ValueKind == JsonValueKind.Array ? element.EnumerateArray() : Enumerable.Empty<JsonElement>();
