@@ -26,6 +26,7 @@ public class NavigationTests(StandIn server) : IClassFixture<StandIn>
         using var host = new BlazorHost(server.BaseUrl, Routes);
         await host.SignInAsync();
         await host.Services.GetRequiredService<IBaserowService>().CreateTableAsync(1, "__Settings");
+        var overview = await host.Services.GetRequiredService<IBaserowService>().CreateTableAsync(1, "Kunden Übersicht");
         var menu = host.Render<BaserowNavigation>(p => p.Add(x => x.TableName, name => name.ToUpperInvariant()));
 
         menu.WaitForAssertion(() => Assert.Contains("PROJECTS", menu.Markup), AuthTests.Wait);
@@ -47,6 +48,9 @@ public class NavigationTests(StandIn server) : IClassFixture<StandIn>
         Assert.Equal("3", user.FindFirst("baserow_table_logs_id")?.Value);
         Assert.NotNull(user.FindFirst("baserow_table___settings_id"));   // hidden from the menu, still a claim
         Assert.Equal(2, await host.Services.GetRequiredService<ITableRoutingService>().GetTableIdByNameAsync("Projects"));
+        // Writers and readers spell a name alike: "Kunden Übersicht" is baserow_table_kunden_uebersicht_id.
+        Assert.Equal(overview.Id, await host.Services.GetRequiredService<ITableRoutingService>().GetTableIdByNameAsync("Kunden Übersicht"));
+        Assert.Equal(overview.Id, await host.Auth.GetTableIdAsync("Kunden Übersicht"));
     }
 
     [Fact]

@@ -311,9 +311,10 @@ public class JobTests(StandIn standIn)
     }
 
     [Fact]
-    public async Task CsvExport_HeaderAndQuotedCellsOfAllRows()
+    public async Task CsvExport_HeaderAndQuotedCellsOfAllRowsOrOfMaxRows()
     {
-        var lines = (await _baserow.ExportTableToCsvAsync(1, maxRows: 2)).TrimEnd().Split(Environment.NewLine);
+        Assert.Equal(3, (await _baserow.ExportTableToCsvAsync(1, maxRows: 2)).TrimEnd().Split(Environment.NewLine).Length);
+        var lines = (await _baserow.ExportTableToCsvAsync(1)).TrimEnd().Split(Environment.NewLine);
         Assert.Equal("\"Name\",\"Email\",\"City\",\"Projects\"", lines[0]);
         Assert.Equal(4, lines.Length);
         Assert.StartsWith("\"Acme Corp\",\"contact@acme.example\",\"Berlin\",\"[", lines[1]);

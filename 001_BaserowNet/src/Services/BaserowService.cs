@@ -1334,7 +1334,7 @@ namespace Baserow.Net.Services
         public async Task<string> ExportTableToCsvAsync(int tableId, int? maxRows = null)
         {
             var fields = await GetFieldsAsync(tableId);
-            var rows = await GetRowsAsync(tableId, size: maxRows ?? 1000);
+            var rows = (await GetRowsAsync(tableId, size: maxRows ?? 1000)).Take(maxRows ?? int.MaxValue);
             
             var csv = new StringBuilder();
             

@@ -730,7 +730,7 @@ namespace Baserow.Net.Blazor.Auth
                 return null;
             }
 
-            // Normiere den Tabellennamen (lowercase)
+            // Normiere den Tabellennamen
             var normalizedTableName = NormalizeTableName(tableName);
             
             // Suche nach dem Claim, der die Tabellen-ID enthält
@@ -770,13 +770,20 @@ namespace Baserow.Net.Blazor.Auth
         }
 
         /// <summary>
-        /// Normiert Tabellennamen für konsistente Claim-Generierung
+        /// Normiert Tabellennamen für konsistente Claim-Generierung. Every writer and reader of
+        /// the baserow_table_ claims uses it. Lowercases first, so capital umlauts are covered by
+        /// the lowercase replacements. For example, "Kunden-Liste Ä" becomes "kunden_liste_ae".
+        /// ToLower uses the current culture, and other characters stay as they are.
         /// </summary>
-        private static string NormalizeTableName(string tableName)
+        public static string NormalizeTableName(string tableName)
         {
-            // ToLower uses the current culture, so the generated claim type can differ between
-            // cultures (for example, Turkish "I").
-            return tableName?.ToLower() ?? string.Empty;
+            return (tableName?.ToLower() ?? string.Empty)
+                .Replace(" ", "_")
+                .Replace("-", "_")
+                .Replace("ä", "ae")
+                .Replace("ö", "oe")
+                .Replace("ü", "ue")
+                .Replace("ß", "ss");
         }
         
         public void Dispose()

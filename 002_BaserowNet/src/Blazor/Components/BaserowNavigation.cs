@@ -236,7 +236,7 @@ namespace Baserow.Net.Blazor.Components
                 {
                     // Each table yields two claims, its id and its original name. Tables whose
                     // names normalize alike produce claims of the same type.
-                    var normalizedName = NormalizeTableName(table.Name);
+                    var normalizedName = BaserowAuthenticationStateProvider.NormalizeTableName(table.Name);
                     tableClaims.Add(new Claim($"baserow_table_{normalizedName}_id", table.Id.ToString()));
                     tableClaims.Add(new Claim($"baserow_table_{normalizedName}_name", table.Name));
                 }
@@ -256,20 +256,5 @@ namespace Baserow.Net.Blazor.Components
             }
         }
 
-        /// <summary>
-        /// Lowercases first, so capital umlauts are covered by the lowercase replacements. For
-        /// example, "Kunden-Liste Ä" becomes "kunden_liste_ae". ToLower uses the current culture,
-        /// and other characters stay as they are.
-        /// </summary>
-        private string NormalizeTableName(string tableName)
-        {
-            return tableName.ToLower()
-                .Replace(" ", "_")
-                .Replace("-", "_")
-                .Replace("ä", "ae")
-                .Replace("ö", "oe")
-                .Replace("ü", "ue")
-                .Replace("ß", "ss");
-        }
     }
 }

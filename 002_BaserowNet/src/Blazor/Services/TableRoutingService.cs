@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Logging;
+using Baserow.Net.Blazor.Auth;
 using Baserow.Net.Blazor.Logging;
 
 namespace Baserow.Net.Blazor.Services;
@@ -81,8 +82,8 @@ public class TableRoutingService(
         var currentUser = authState.User;
         var username = currentUser.Identity?.Name ?? "Unknown";
         
-        // The name is lower-cased, so claim types must be lower-case to match.
-        var normalizedTableName = tableName.ToLower();
+        // The name is normalized as the writers of the claims do.
+        var normalizedTableName = BaserowAuthenticationStateProvider.NormalizeTableName(tableName);
         var claimType = $"baserow_table_{normalizedTableName}_id";
         var tableClaim = currentUser.Claims.FirstOrDefault(c => c.Type == claimType);
 

@@ -464,17 +464,17 @@ public class LoginPage : ComponentBase
                     // Tabellen-IDs und Namen als Claims erstellen
                     var tableClaims = new List<Claim>();
                     
-                    // Each table adds two claims whose type is built from the lower-cased table
+                    // Each table adds two claims whose type is built from the normalized table
                     // name. For example, table "Kunden" with id 12 gives "baserow_table_kunden_id"
-                    // = "12" and "baserow_table_kunden_name" = "Kunden". Two names that differ
-                    // only in case produce the same claim types. ToLower uses the current culture.
+                    // = "12" and "baserow_table_kunden_name" = "Kunden". Two names that normalize
+                    // alike produce the same claim types.
                     foreach (var table in tables)
                     {
                         // Claim für Table ID (normalisierter Name)
-                        tableClaims.Add(new Claim($"baserow_table_{table.Name.ToLower()}_id", table.Id.ToString()));
+                        tableClaims.Add(new Claim($"baserow_table_{BaserowAuthenticationStateProvider.NormalizeTableName(table.Name)}_id", table.Id.ToString()));
                         
                         // Claim für Table Name
-                        tableClaims.Add(new Claim($"baserow_table_{table.Name.ToLower()}_name", table.Name));
+                        tableClaims.Add(new Claim($"baserow_table_{BaserowAuthenticationStateProvider.NormalizeTableName(table.Name)}_name", table.Name));
                     }
                     
                     // Claims im AuthenticationStateProvider setzen
