@@ -30,10 +30,11 @@ public partial class SearchPopup : ComponentBase
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (searchInput is not null)
+        if (searchInput is not null && popupRef.IsOpen)
         {
             // Runs after every render, not only the first, so the box regains focus each time the
-            // popup re-renders; the null check skips renders before the lazy popup content exists.
+            // popup re-renders; the checks skip renders while the lazy popup content does not
+            // exist, before the first opening and after a close.
             await searchInput.Element.FocusAsync();
         }
     }
