@@ -470,11 +470,13 @@ public class LoginPage : ComponentBase
                     // alike produce the same claim types.
                     foreach (var table in tables)
                     {
+                        var normalizedName = BaserowAuthenticationStateProvider.NormalizeTableName(table.Name);
+
                         // Claim für Table ID (normalisierter Name)
-                        tableClaims.Add(new Claim($"baserow_table_{BaserowAuthenticationStateProvider.NormalizeTableName(table.Name)}_id", table.Id.ToString()));
+                        tableClaims.Add(new Claim($"baserow_table_{normalizedName}_id", table.Id.ToString()));
                         
                         // Claim für Table Name
-                        tableClaims.Add(new Claim($"baserow_table_{BaserowAuthenticationStateProvider.NormalizeTableName(table.Name)}_name", table.Name));
+                        tableClaims.Add(new Claim($"baserow_table_{normalizedName}_name", table.Name));
                     }
                     
                     // Claims im AuthenticationStateProvider setzen
