@@ -41,6 +41,7 @@ class Program
         {
             // Blank lines are skipped silently and get no response.
             if (string.IsNullOrWhiteSpace(line)) continue;
+            JsonNode? id = null;
             try
             {
                 // A line that is not valid JSON, or not a JSON object, throws here and is answered
@@ -52,7 +53,7 @@ class Program
                 var method = request["method"]?.ToString();
                 // The id node is echoed back as it was sent, so a string id stays a string and a
                 // numeric id stays a number.
-                var id = request["id"];
+                id = request["id"];
                 // A request without an id is a notification. It is processed no further and never
                 // answered, even when its method is unknown.
                 if (id == null) continue;
@@ -68,11 +69,11 @@ class Program
                     _ => null
                 };
                 // Only the default arm yields null. ReadResource and CallTool throw instead, so an
-                // unknown uri or tool reaches the catch as -32603, not -32601.
+                // unknown uri or tool reaches the catch as -32603, not -32601, with the request's id.
                 if (result == null) Error(id, -32601, $"Method not found: {method}");
                 else Respond(id, result);
             }
-            catch (Exception ex) { Error(null, -32603, ex.Message); }
+            catch (Exception ex) { Error(id, -32603, ex.Message); }
         }
     }
 
@@ -212,9 +213,9 @@ static class DocumentationLoader
         // Looks in the per-user NuGet global packages folder, under the lowercased package id.
         var nugetPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages", "baserow.net.blazor");
         if (!Directory.Exists(nugetPath)) return null;
-        // Version folder names are ordered as text, not as version numbers. For example, "9.0.0"
-        // sorts above "10.0.0", and "1.2.0-beta" sorts above "1.2.0".
-        var versions = Directory.GetDirectories(nugetPath).Select(d => new DirectoryInfo(d).Name).OrderByDescending(v => v).ToList();
+        // Version folder names are ordered by their numeric part, so "10.0.0" sorts above "9.0.0",
+        // and a release above a prerelease of the same number, so "1.2.0" sorts above "1.2.0-beta".
+        var versions = Directory.GetDirectories(nugetPath).Select(d => new DirectoryInfo(d).Name).OrderByDescending(v => Version.TryParse(v.Split('-')[0], out var parsed) ? parsed : new Version(0, 0)).ThenBy(v => v.Contains('-')).ThenByDescending(v => v).ToList();
         // With no version folders the result is null, and only the generated pages are served.
         return versions.Any() ? Path.Combine(nugetPath, versions.First()) : null;
     }

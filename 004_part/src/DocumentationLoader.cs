@@ -85,10 +85,11 @@ internal static class DocumentationLoader
         {
             // Version folders are sorted by their numeric part, not as text. As text, "1.9.0"
             // would sort above "1.10.0". With Version, 1.10.0 ranks higher. Only the part before
-            // the first '-' is parsed, so "2.0.0-beta" ranks as 2.0.0.
+            // the first '-' is parsed, so "2.0.0-beta" ranks as 2.0.0, below the release 2.0.0.
             var versionDirs = Directory.GetDirectories(nugetBase)
                 .Select(d => new DirectoryInfo(d).Name)
                 .OrderByDescending(v => Version.TryParse(v.Split('-')[0], out var parsed) ? parsed : new Version(0, 0))
+                .ThenBy(v => v.Contains('-'))
                 .ThenByDescending(v => v)
                 .ToList();
 

@@ -46,12 +46,13 @@ class Program
             if (line == null) break;
             if (string.IsNullOrWhiteSpace(line)) continue;
 
+            JsonNode? id = null;
             try
             {
                 var req = JsonSerializer.Deserialize<JsonObject>(line);
                 if (req == null) continue;
                 var method = req["method"]?.ToString();
-                var id = req["id"];
+                id = req["id"];
                 // Messages without an id are notifications and get no reply at all, even when
                 // their method is unknown.
                 if (id == null) continue;
@@ -75,9 +76,9 @@ class Program
             }
             catch (Exception ex)
             {
-                // The request id is not known at this point, so every failure, including unknown
-                // resources and tools, is answered with a null id and the exception message.
-                SendError(null, -32603, ex.Message);
+                // Every failure, including unknown resources and tools, is answered with the
+                // request id, or a null id when the line could not be read, and the exception message.
+                SendError(id, -32603, ex.Message);
             }
         }
     }

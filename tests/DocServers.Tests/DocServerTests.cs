@@ -123,12 +123,12 @@ public class DocServerTests
     }
 
     [Theory, MemberData(nameof(ServerKind.Keys), MemberType = typeof(ServerKind))]
-    public async Task UnknownUriOrTool_IsInternalError_WithNullId(string key)
+    public async Task UnknownUriOrTool_IsInternalError_WithTheRequestId(string key)
     {
         using var server = new DocServer(key);
         var uri = server.Kind.Scheme + "nope";
-        AssertError(await server.RequestAsync("resources/read", new { uri }), null, -32603, $"Resource not found: {uri}");
-        AssertError(await server.RequestAsync("tools/call", new { name = "nope", arguments = new { query = "x" } }), null, -32603, "Unknown tool: nope");
+        AssertError(await server.RequestAsync("resources/read", new { uri }), 1, -32603, $"Resource not found: {uri}");
+        AssertError(await server.RequestAsync("tools/call", new { name = "nope", arguments = new { query = "x" } }), 2, -32603, "Unknown tool: nope");
     }
 
     [Theory, MemberData(nameof(ServerKind.Keys), MemberType = typeof(ServerKind))]
