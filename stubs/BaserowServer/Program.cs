@@ -153,29 +153,25 @@ namespace BaserowServer
                 S.WorkspaceFor(Me(c), ws);
                 return Json.Arr(S.Databases.Where(d => d.WorkspaceId == ws).OrderBy(d => d.Order).Select(S.DatabaseJson));
             }));
-            foreach (var path in new[] { "/api/workspaces/{ws:int}/databases/", "/api/applications/workspace/{ws:int}/" })
-                app.MapPost(path, async (HttpContext c, int ws) =>
-                {
-                    var b = await Body(c);
-                    return S.Run(c, () =>
-                    {
-                        S.WorkspaceFor(Me(c), ws);
-                        if (Json.Str(b["type"]) is { } type && type != "database") throw ApiError.Bad($"The application type '{type}' is not supported.", "ERROR_APPLICATION_TYPE_DOES_NOT_EXIST");
-                        var d = new Database { Id = S.NewId("database"), WorkspaceId = ws, Name = Required(b, "name"), Order = S.Databases.Where(x => x.WorkspaceId == ws).Select(x => x.Order).DefaultIfEmpty(0).Max() + 1 };
-                        S.Databases.Add(d);
-                        return S.DatabaseJson(d);
-                    });
-                });
-            foreach (var path in new[] { "/api/database/{id:int}/", "/api/databases/{id:int}/", "/api/applications/{id:int}/" })
+            app.MapPost("/api/applications/workspace/{ws:int}/", async (HttpContext c, int ws) =>
             {
-                app.MapGet(path, (HttpContext c, int id) => S.Run(c, () => S.DatabaseJson(S.DatabaseFor(Me(c), id))));
-                app.MapPatch(path, async (HttpContext c, int id) =>
+                var b = await Body(c);
+                return S.Run(c, () =>
                 {
-                    var b = await Body(c);
-                    return S.Run(c, () => { var d = S.DatabaseFor(Me(c), id); d.Name = Required(b, "name"); return S.DatabaseJson(d); });
+                    S.WorkspaceFor(Me(c), ws);
+                    if (Json.Str(b["type"]) is { } type && type != "database") throw ApiError.Bad($"The application type '{type}' is not supported.", "ERROR_APPLICATION_TYPE_DOES_NOT_EXIST");
+                    var d = new Database { Id = S.NewId("database"), WorkspaceId = ws, Name = Required(b, "name"), Order = S.Databases.Where(x => x.WorkspaceId == ws).Select(x => x.Order).DefaultIfEmpty(0).Max() + 1 };
+                    S.Databases.Add(d);
+                    return S.DatabaseJson(d);
                 });
-                app.MapDelete(path, (HttpContext c, int id) => S.Run(c, () => { S.DeleteDatabase(S.DatabaseFor(Me(c), id)); return Deleted(id); }));
-            }
+            });
+            app.MapGet("/api/applications/{id:int}/", (HttpContext c, int id) => S.Run(c, () => S.DatabaseJson(S.DatabaseFor(Me(c), id))));
+            app.MapPatch("/api/applications/{id:int}/", async (HttpContext c, int id) =>
+            {
+                var b = await Body(c);
+                return S.Run(c, () => { var d = S.DatabaseFor(Me(c), id); d.Name = Required(b, "name"); return S.DatabaseJson(d); });
+            });
+            app.MapDelete("/api/applications/{id:int}/", (HttpContext c, int id) => S.Run(c, () => { S.DeleteDatabase(S.DatabaseFor(Me(c), id)); return Deleted(id); }));
 
             // ---- tables ----
             app.MapGet("/api/database/tables/database/{db:int}/", (HttpContext c, int db) => S.Run(c, () =>
@@ -183,19 +179,18 @@ namespace BaserowServer
                 S.DatabaseFor(Me(c), db);
                 return Json.Arr(S.Tables.Where(t => t.DatabaseId == db).OrderBy(t => t.Order).Select(Store.TableJson));
             }));
-            foreach (var path in new[] { "/api/databases/{db:int}/tables/", "/api/database/tables/database/{db:int}/" })
-                app.MapPost(path, async (HttpContext c, int db) =>
+            app.MapPost("/api/database/tables/database/{db:int}/", async (HttpContext c, int db) =>
+            {
+                var b = await Body(c);
+                return S.Run(c, () =>
                 {
-                    var b = await Body(c);
-                    return S.Run(c, () =>
-                    {
-                        S.DatabaseFor(Me(c), db);
-                        var t = new Table { Id = S.NewId("table"), DatabaseId = db, Name = Required(b, "name"), Order = S.Tables.Where(x => x.DatabaseId == db).Select(x => x.Order).DefaultIfEmpty(0).Max() + 1 };
-                        S.Tables.Add(t);
-                        S.CreateField(t, new JsonObject { ["name"] = "Name", ["type"] = "text" }, primary: true);
-                        return Store.TableJson(t);
-                    });
+                    S.DatabaseFor(Me(c), db);
+                    var t = new Table { Id = S.NewId("table"), DatabaseId = db, Name = Required(b, "name"), Order = S.Tables.Where(x => x.DatabaseId == db).Select(x => x.Order).DefaultIfEmpty(0).Max() + 1 };
+                    S.Tables.Add(t);
+                    S.CreateField(t, new JsonObject { ["name"] = "Name", ["type"] = "text" }, primary: true);
+                    return Store.TableJson(t);
                 });
+            });
             app.MapGet("/api/database/tables/{t:int}/", (HttpContext c, int t) => S.Run(c, () => Store.TableJson(S.TableFor(Me(c), t))));
             app.MapPatch("/api/database/tables/{t:int}/", async (HttpContext c, int t) =>
             {
@@ -206,12 +201,11 @@ namespace BaserowServer
 
             // ---- fields ----
             app.MapGet("/api/database/fields/table/{t:int}/", (HttpContext c, int t) => S.Run(c, () => Json.Arr(S.FieldsOf(S.TableFor(Me(c), t)).Select(S.FieldJson))));
-            foreach (var path in new[] { "/api/database/tables/{t:int}/fields/", "/api/database/fields/table/{t:int}/" })
-                app.MapPost(path, async (HttpContext c, int t) =>
-                {
-                    var b = await Body(c);
-                    return S.Run(c, () => S.FieldJson(S.CreateField(S.TableFor(Me(c), t), b)));
-                });
+            app.MapPost("/api/database/fields/table/{t:int}/", async (HttpContext c, int t) =>
+            {
+                var b = await Body(c);
+                return S.Run(c, () => S.FieldJson(S.CreateField(S.TableFor(Me(c), t), b)));
+            });
             app.MapGet("/api/database/fields/{f:int}/", (HttpContext c, int f) => S.Run(c, () => S.FieldJson(S.FieldFor(Me(c), f))));
             app.MapPatch("/api/database/fields/{f:int}/", async (HttpContext c, int f) =>
             {
@@ -230,12 +224,11 @@ namespace BaserowServer
             }));
 
             // ---- rows ----
-            foreach (var path in new[] { "/api/database/rows/table/{t:int}/", "/api/database/tables/{t:int}/rows/" })
-                app.MapGet(path, (HttpContext c, int t) => S.Run(c, () =>
-                {
-                    var (rows, show) = S.ListRows(S.TableFor(Me(c), t), c.Request.Query);
-                    return Page(c, rows, show);
-                }));
+            app.MapGet("/api/database/rows/table/{t:int}/", (HttpContext c, int t) => S.Run(c, () =>
+            {
+                var (rows, show) = S.ListRows(S.TableFor(Me(c), t), c.Request.Query);
+                return Page(c, rows, show);
+            }));
             app.MapPost("/api/database/rows/table/{t:int}/", async (HttpContext c, int t) =>
             {
                 var b = await Body(c);

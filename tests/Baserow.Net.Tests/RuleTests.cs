@@ -2,7 +2,10 @@ using System.Security.Claims;
 using System.Text.Json;
 using Baserow.Net.Abstractions;
 using Baserow.Net.Models;
+using Baserow.Net.Models.Attributes;
+using Baserow.Net.Models.Log;
 using Baserow.Net.Models.References;
+using Baserow.Net.Models.References.ReferenceConverter;
 using Baserow.Net.Services;
 using Baserow.Net.Utils;
 using Basrow.Net.Utils;
@@ -77,6 +80,17 @@ public class RuleTests(StandIn standIn)
         Assert.Equal(("", 0m, false), (lookups[4].AsString(), lookups[4].AsDecimal(), lookups[0].AsBool()));
         Assert.Equal("""[{"id":1,"value":"Berlin"},{"id":2,"value":42},{"id":3,"value":2.5},{"id":4,"value":true},{"id":5,"value":null}]""",
             JsonSerializer.Serialize(lookups));
+
+        // Lookups of select or link fields carry objects or arrays, and other keys may hold nested ids.
+        var nested = JsonSerializer.Deserialize<List<LookUp>>("""[{"id":6,"ids":{"id":99},"value":{"id":2,"value":"Running"}},{"id":7,"value":[1,2]}]""")!;
+        Assert.Equal([(6, """{"id":2,"value":"Running"}"""), (7, "[1,2]")], nested.Select(l => (l.Id, l.AsString())));
+        Assert.Equal("""[{"id":6,"value":{"id":2,"value":"Running"}},{"id":7,"value":[1,2]}]""", JsonSerializer.Serialize(nested));
+
+        // The log row's timestamp format is written on the 24-hour clock.
+        var log = new LogDTO { Timestamp = new DateTime(2026, 12, 13, 15, 30, 5), Id = 4 };
+        var written = JsonSerializer.SerializeToNode(log, new JsonSerializerOptions { Converters = { new ReadOnlyJsonConverter<LogDTO>() } })!;
+        Assert.Equal("2026-12-13T15:30:05Z", (string?)written["Timestamp"]);
+        Assert.Null(written["id"]);
     }
 
     [Fact]
@@ -104,6 +118,16 @@ public class RuleTests(StandIn standIn)
         Assert.Equal(["field_13", "field_5", "field_6", "field_8", "field_9"], raw.Keys.Order());
         Assert.Equal(("2024-02-29", 2, "none"), (raw["field_8"], raw["field_9"], raw["field_13"]));
         Assert.Empty(mapper.MapSinglePropertyToRawData(record, r => r.Cities, fields));
+
+        var counter = mapper.MapToObject<Counter>(JsonSerializer.Deserialize<BaserowRow>("""{"id": 1, "field_1": 3, "field_2": 12}""")!,
+            [new() { Id = 1, Name = "Count", Type = "number" }, new() { Id = 2, Name = "Label", Type = "number" }]);
+        Assert.Equal(((short)3, "12"), (counter.Count, counter.Label));
+    }
+
+    class Counter
+    {
+        [BaserowField(1, "Count")] public short Count { get; set; }
+        [BaserowField(2, "Label")] public string Label { get; set; } = "";
     }
 
     [Fact]
@@ -127,6 +151,7 @@ public class RuleTests(StandIn standIn)
         {
             var provider = standIn.Provider(user);
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => provider.GetRequiredService<IBaserowService>().GetWorkspacesAsync());
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => provider.GetRequiredService<IBaserowService>().GetRowsAsync(2));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => provider.GetRequiredService<IBaserowService>().UploadFileAsync(new MemoryStream([1]), "x.bin"));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => provider.GetRequiredService<AdminBaserowService>().GetUsersAsync());
         }

@@ -197,7 +197,7 @@ namespace Baserow.Net.Services
             
             try
             {
-                var result = await SendRequestAsync<BaserowDatabase>(HttpMethod.Get, $"api/database/{databaseId}/");
+                var result = await SendRequestAsync<BaserowDatabase>(HttpMethod.Get, $"api/applications/{databaseId}/");
                 
                 _logger?.LogDebug("Found database: {DatabaseName} (ID: {DatabaseId})", 
                     result.Name, databaseId);
@@ -379,10 +379,7 @@ namespace Baserow.Net.Services
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Failed to load rows for table {TableId}", tableId);
-                // Every failure, including UnauthorizedAccessException and HttpRequestException,
-                // reaches callers as TypeLoadException. The original exception survives only in
-                // the log.
-                throw new TypeLoadException("Loading of BaserowRow not work!");
+                throw;
             }
         }
 
@@ -626,9 +623,7 @@ namespace Baserow.Net.Services
                     }
 
                     var queryString = "?" + string.Join("&", queryParams);
-                    // Search uses the "tables/{id}/rows/" path, while the other row reads use
-                    // "rows/table/{id}/".
-                    var endpoint = $"api/database/tables/{tableId}/rows/{queryString}";
+                    var endpoint = $"api/database/rows/table/{tableId}/{queryString}";
 
                     var response = await this.SendRequestAsync<BaserowResponse<T>>(HttpMethod.Get, endpoint);
 
@@ -657,9 +652,7 @@ namespace Baserow.Net.Services
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error searching rows in table {TableId} for term: '{SearchTerm}'", tableId, searchTerm);
-                // Any failure, including authentication, yields an empty list, so callers can't
-                // tell "no match" from "request failed".
-                return new List<T>();
+                throw;
             }
         }
         /// <summary>
@@ -1071,7 +1064,7 @@ namespace Baserow.Net.Services
                     }
 
                     var queryString = "?" + string.Join("&", queryParams);
-                    var endpoint = $"api/database/tables/{tableId}/rows/{queryString}";
+                    var endpoint = $"api/database/rows/table/{tableId}/{queryString}";
 
                     var response = await SendRequestAsync<BaserowResponse<BaserowRow>>(HttpMethod.Get, endpoint);
 
@@ -1100,8 +1093,7 @@ namespace Baserow.Net.Services
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error searching BaserowRows in table {TableId} for term: '{SearchTerm}'", tableId, searchTerm);
-                // Any failure yields an empty list, the same as a search with no matches.
-                return new List<BaserowRow>();
+                throw;
             }
         }
 
@@ -1247,26 +1239,26 @@ namespace Baserow.Net.Services
             // The body carries type "database" alongside the name.
             var data = new { name, type = "database" };
             
-            return await SendRequestAsync<BaserowDatabase>(HttpMethod.Post, $"api/workspaces/{workspaceId}/databases/", data);
+            return await SendRequestAsync<BaserowDatabase>(HttpMethod.Post, $"api/applications/workspace/{workspaceId}/", data);
         }
 
         public async Task<BaserowDatabase?> UpdateDatabaseAsync(int databaseId, string name)
         {
             var data = new { name };
             
-            return await SendRequestAsync<BaserowDatabase>(HttpMethod.Patch, $"api/databases/{databaseId}/", data);
+            return await SendRequestAsync<BaserowDatabase>(HttpMethod.Patch, $"api/applications/{databaseId}/", data);
         }
 
         public async Task DeleteDatabaseAsync(int databaseId)
         {
-            await SendRequestAsync<object>(HttpMethod.Delete, $"api/databases/{databaseId}/");
+            await SendRequestAsync<object>(HttpMethod.Delete, $"api/applications/{databaseId}/");
         }
 
         public async Task<BaserowTable?> CreateTableAsync(int databaseId, string name)
         {
             var data = new { name };
             
-            return await SendRequestAsync<BaserowTable>(HttpMethod.Post, $"api/databases/{databaseId}/tables/", data);
+            return await SendRequestAsync<BaserowTable>(HttpMethod.Post, $"api/database/tables/database/{databaseId}/", data);
         }
 
         public async Task<BaserowTable?> UpdateTableAsync(int tableId, string name)
@@ -1286,7 +1278,7 @@ namespace Baserow.Net.Services
             // A null typeConfig is still sent as "type_config": null, because these options do not
             // ignore null values.
             var data = new { name, type, type_config = typeConfig };
-            return await SendRequestAsync<BaserowField>(HttpMethod.Post, $"api/database/tables/{tableId}/fields/", data);
+            return await SendRequestAsync<BaserowField>(HttpMethod.Post, $"api/database/fields/table/{tableId}/", data);
         }
 
         public async Task<BaserowField?> UpdateFieldAsync(int fieldId, string? name = null, object? typeConfig = null)
@@ -1324,8 +1316,8 @@ namespace Baserow.Net.Services
             }
             catch (Exception)
             {
-                // A missing field, a field without options, or any failure all give an empty list.
-                result =  new List<SelectOption>();
+                // A missing field or a field without options gives an empty list; a failure throws.
+                throw;
             }
             return result; 
         }

@@ -828,7 +828,7 @@ public class BaserowFieldMapper : IBaserowFieldMapper
             Type t when t == typeof(double) => jsonElement.GetDouble(),
             Type t when t == typeof(decimal) => jsonElement.GetDecimal(),
             Type t when t == typeof(float) => jsonElement.GetSingle(),
-            _ => jsonElement.GetDouble() // Default fallback
+            _ => Convert.ChangeType(jsonElement.GetDouble(), targetType, CultureInfo.InvariantCulture) // Other numeric types and string
         };
 
         return result;

@@ -32,7 +32,7 @@ namespace Baserow.Net.Models.Log
         public SelectOption LogLevel { get; set; }
 
         [JsonPropertyName("Timestamp")]
-        [DateTimeFormat("yyyy-MM-ddThh:mm:ssZ")]
+        [DateTimeFormat("yyyy-MM-ddTHH:mm:ssZ")]
         public DateTime? Timestamp { get; set; }
 
         [JsonPropertyName("Source")]

@@ -31,7 +31,8 @@ namespace Baserow.Net.Models.References.ReferenceConverter
                     reader.Read();
 
                     // Names match without regard to case, so "ID", "Id" and "id" all set Id.
-                    // Values of other properties are skipped by the next loop read.
+                    // Values of other properties are skipped whole, nested objects and arrays
+                    // included.
                     switch (propertyName?.ToLowerInvariant())
                     {
                         case "id":
@@ -68,12 +69,15 @@ namespace Baserow.Net.Models.References.ReferenceConverter
                                 case JsonTokenType.Null:
                                     result.RawValue = null;
                                     break;
-                                // Reached for object or array values, where GetString throws
-                                // InvalidOperationException.
+                                // Object or array values, as from lookups of select or link
+                                // fields, are kept as a JsonElement; ToString gives their JSON text.
                                 default:
-                                    result.RawValue = reader.GetString() ?? string.Empty;
+                                    result.RawValue = JsonElement.ParseValue(ref reader);
                                     break;
                             }
+                            break;
+                        default:
+                            reader.Skip();
                             break;
                     }
                 }
@@ -118,6 +122,10 @@ namespace Baserow.Net.Models.References.ReferenceConverter
                         break;
                     case float floatValue:
                         writer.WriteNumber("value", floatValue);
+                        break;
+                    case JsonElement elementValue:
+                        writer.WritePropertyName("value");
+                        elementValue.WriteTo(writer);
                         break;
                     // Other types, such as DateTime, fall back to ToString and read back as
                     // strings.

@@ -250,9 +250,9 @@ public class ReadOnlyJsonConverter<T> : JsonConverter<T> where T : class, new()
                 // Handle DateTime with custom format if specified
                 if (_dateTimeFormats.TryGetValue(propertyName, out var format))
                 {
-                    // ToString uses the current culture here, so a format with culture-sensitive
-                    // parts can give different text on different machines.
-                    writer.WriteString(propertyName, ((DateTime)value).ToString(format));
+                    // The invariant culture keeps separators such as '/' and ':' the same on
+                    // every machine.
+                    writer.WriteString(propertyName, ((DateTime)value).ToString(format, CultureInfo.InvariantCulture));
                 }
                 else
                 {
