@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using System.Security.Claims;
+using System.Text.Json;
 using Baserow.Net.Blazor.Components.Pages;
 using Baserow.Net.Blazor.Logging;
 using Baserow.Tests.Shared;
@@ -42,6 +44,11 @@ public class AuthTests(StandIn server) : IClassFixture<StandIn>
         Assert.True(await host.Auth.AddClaimAsync("tenant", "north"));
         Assert.Equal("north", notified?.FindFirst("tenant")?.Value);
         Assert.Equal("admin@example.com", notified?.Identity?.Name);
+
+        // A table claim added later is kept beside those of the sign-in when the state is rebuilt.
+        Assert.True(await host.Auth.AddClaimAsync("baserow_table_invoices_id", "9"));
+        Assert.Equal(9, await host.Auth.GetTableIdAsync("Invoices"));
+        Assert.Equal(2, await host.Auth.GetTableIdAsync("Projects"));
     }
 
     [Fact]
@@ -88,6 +95,22 @@ public class AuthTests(StandIn server) : IClassFixture<StandIn>
         host.AssertNavigatedTo("http://localhost/");
         Assert.DoesNotContain(host.LocalStorage.Keys, k => k.StartsWith("baserow_auth_"));
         Assert.False((await host.Auth.GetAuthenticationStateAsync()).User.Identity?.IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task LostWorkspace_GivesTheAnonymousState_AndSignsOut()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(server.BaseUrl) };
+        http.DefaultRequestHeaders.Authorization = new("JWT", await server.SignInAsync("admin@example.com", "admin123"));
+        var workspace = await (await http.PostAsJsonAsync("/api/workspaces/", new { name = "Short-lived" })).Content.ReadFromJsonAsync<JsonElement>();
+        var id = workspace.GetProperty("id").GetInt32();
+        using var host = new BlazorHost(server.BaseUrl, new Dictionary<string, string?> { ["Baserow:WorkspaceId"] = id.ToString() });
+        await host.SignInAsync();
+
+        (await http.DeleteAsync($"/api/workspaces/{id}/")).EnsureSuccessStatusCode();
+
+        Assert.False((await host.Auth.GetAuthenticationStateAsync()).User.Identity?.IsAuthenticated);
+        Assert.Null(host.StoredToken("access_token"));
     }
 
     [Fact]

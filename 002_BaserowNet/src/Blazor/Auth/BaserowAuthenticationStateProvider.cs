@@ -91,9 +91,16 @@ namespace Baserow.Net.Blazor.Auth
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Token", token);
                 
                 // Throws UnauthorizedAccessException after logging out when the configured
-                // workspace is not in the user's list. That exception is not caught here and
-                // reaches the caller of GetAuthenticationStateAsync.
-                var isWorkspaceAdmin = await CheckWorkspaceExistsAndIsAdminAsync(token);
+                // workspace is not in the user's list. The caller then gets the anonymous state.
+                bool isWorkspaceAdmin;
+                try
+                {
+                    isWorkspaceAdmin = await CheckWorkspaceExistsAndIsAdminAsync(token);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return new AuthenticationState(_currentUser);
+                }
                 _currentUser = await GetUserFromTokenAsync(token, isWorkspaceAdmin);
                 _logger.LogDebug("Authentication state updated for user: {UserName}", _currentUser.Identity?.Name ?? "Unknown");
             }
@@ -514,19 +521,27 @@ namespace Baserow.Net.Blazor.Auth
         }
 
         /// <summary>
-        /// This is async void because Timer needs a void callback. An exception thrown after the
-        /// first await is not caught here and escapes to the thread pool. A tick can overlap a
+        /// This is async void because Timer needs a void callback, so every exception is caught
+        /// and logged here; one escaping to the thread pool would end the process. Without a
+        /// stored access token there is no session to refresh or end. A tick can overlap a
         /// GetAuthenticationStateAsync call; the semaphore serialises the refresh itself, but not
         /// the logout that follows.
         /// </summary>
         private async void CheckTokenExpiration(object? state)
         {
-            if (await IsTokenExpiredAsync())
+            try
             {
-                if (!await RefreshTokenAsync())
+                if (!string.IsNullOrEmpty(await _tokenStorage.GetTokenAsync("access_token")) && await IsTokenExpiredAsync())
                 {
-                    await LogoutAsync();
+                    if (!await RefreshTokenAsync())
+                    {
+                        await LogoutAsync();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Token expiration check failed");
             }
         }
         
@@ -580,9 +595,9 @@ namespace Baserow.Net.Blazor.Auth
                 _currentUser = new ClaimsPrincipal(claimsIdentity);
 
                 // Only claims whose type starts with "baserow_table_" are persisted. Each call
-                // overwrites the whole "dynamic_claims" entry, so table claims saved by an earlier
-                // call are lost from storage unless they are passed again.
-                await SaveDynamicClaimsAsync(additionalClaims);
+                // writes the whole "dynamic_claims" entry from all of the user's claims, so table
+                // claims added by an earlier call stay in storage.
+                await SaveDynamicClaimsAsync(_currentUser.Claims);
 
                 if (_currentUser != null)
                 {
@@ -722,7 +737,7 @@ namespace Baserow.Net.Blazor.Auth
             }
 
             // This goes through the full state path, so it may refresh the token, call the
-            // user-info and workspace APIs, or throw UnauthorizedAccessException.
+            // user-info and workspace APIs, or log out a user who lost the workspace.
             var authState = await GetAuthenticationStateAsync();
             if (authState.User == null || authState.User.Identity?.IsAuthenticated == false)
             {

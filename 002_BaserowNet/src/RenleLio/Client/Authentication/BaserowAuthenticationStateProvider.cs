@@ -86,8 +86,17 @@ public class BaserowAuthenticationStateProvider : AuthenticationStateProvider, I
             _httpClient.DefaultRequestHeaders.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Token", token);
 
-            // First check if user has access to configured workspace
-            bool hasAdminAccess = await CheckWorkspaceExistsAndIsAdminAsync(token);
+            // First check if user has access to configured workspace. Without it the check logs
+            // the user out and throws, and the caller gets the anonymous state.
+            bool hasAdminAccess;
+            try
+            {
+                hasAdminAccess = await CheckWorkspaceExistsAndIsAdminAsync(token);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return new AuthenticationState(_currentUser);
+            }
 
             _currentUser = await GetUserFromTokenAsync(token, hasAdminAccess);
         }
@@ -444,17 +453,25 @@ public class BaserowAuthenticationStateProvider : AuthenticationStateProvider, I
     }
 
     /// <summary>
-    /// Timer callbacks must return void, so this is async void and nothing awaits it. A failed
-    /// refresh ends the session.
+    /// Timer callbacks must return void, so this is async void and nothing awaits it; every
+    /// exception is caught and logged here. A failed refresh ends a session; without a stored
+    /// access token there is none to end.
     /// </summary>
     private async void CheckTokenExpiration(object? state)
     {
-        if (await IsTokenExpiredAsync())
+        try
         {
-            if (!await RefreshTokenAsync())
+            if (!string.IsNullOrEmpty(await _tokenStorage.GetTokenAsync("access_token")) && await IsTokenExpiredAsync())
             {
-                await LogoutAsync();
+                if (!await RefreshTokenAsync())
+                {
+                    await LogoutAsync();
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Token expiration check failed");
         }
     }
 
