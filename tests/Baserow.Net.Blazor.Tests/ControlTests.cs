@@ -33,6 +33,7 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
         // Components.UploadFilesDialog: the browser hands the chosen file over as a blob URL.
         var blobDialog = host.Render<UploadFilesDialog>(p => p.Add(x => x.Files, Brief).Add(x => x.FieldId, "field_12").Add(x => x.TableId, 2).Add(x => x.RowId, 1));
         Assert.Contains("project-brief.txt", blobDialog.Markup);
+        blobDialog.FindAll("i").First(i => i.TextContent == "download").Click();   // downloads the file, and does not also open it
         var upload = blobDialog.FindComponent<RadzenUpload>();
         await blobDialog.InvokeAsync(() => upload.Instance.OnChange([new PreviewFileInfo { Name = "from-blob.txt", Url = "blob:http://localhost/1", Size = 5 }]));
         await blobDialog.InvokeAsync(() => blobDialog.FindAll("button").First(b => b.TextContent == "Hochladen").Click());
@@ -44,16 +45,28 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
         // Components.Dialogs.UploadFilesDialog: the chosen file is read through InputFile.
         var fileDialog = host.Render<DialogsUploadFilesDialog>(p => p.Add(x => x.Files, Brief).Add(x => x.FieldId, "field_12").Add(x => x.TableId, 2).Add(x => x.RowId, 1));
         Assert.Contains("project-brief.txt", fileDialog.Markup);
+        fileDialog.FindAll("i").First(i => i.TextContent == "download").Click();
+        Assert.DoesNotContain(host.JSInterop.Invocations, i => i.Identifier == "open");
+        Assert.EndsWith("?dl=project-brief.txt", host.Services.GetRequiredService<NavigationManager>().Uri);
         fileDialog.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("chosen", "chosen.txt"));
         await fileDialog.InvokeAsync(() => fileDialog.FindAll("button").First(b => b.TextContent == "Hochladen").Click());
         fileDialog.WaitForAssertion(() => Assert.Contains("Erfolgreich hochgeladen", fileDialog.Markup), AuthTests.Wait);
         fileDialog.WaitForAssertion(() => Assert.DoesNotContain("Erfolgreich hochgeladen", fileDialog.Markup), AuthTests.Wait);   // the selection is reset
         Assert.Contains("chosen.txt", fileDialog.FindAll(".rz-card").Last().TextContent);   // the refreshed list of the row's files
 
+        // A file chosen while the result of an upload is shown stays chosen afterwards.
+        fileDialog.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("again", "again.txt"));
+        await fileDialog.InvokeAsync(() => fileDialog.FindAll("button").First(b => b.TextContent == "Hochladen").Click());
+        fileDialog.WaitForAssertion(() => Assert.Contains("Erfolgreich hochgeladen", fileDialog.Markup), AuthTests.Wait);
+        fileDialog.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("next", "next.txt"));
+        await Task.Delay(3500);
+        Assert.Contains("next.txt", fileDialog.Markup);
+
         var files = await FilesOfProjectAsync(host);
         Assert.Contains("\"project-brief.txt\"", files);
         Assert.Contains("\"from-blob.txt\"", files);
         Assert.Contains("\"chosen.txt\"", files);
+        Assert.Contains("\"again.txt\"", files);
     }
 
     [Fact]
@@ -101,6 +114,8 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
         var state = host.Render<BaserowStateBadge>(p => p.Add(x => x.Options, options).Add(x => x.SelectedOption, options[0]).Add(x => x.OnSelectionChanged, o => status = o));
         Assert.Equal("Planned", state.Find(".rz-badge").TextContent);
         state.Find(".rz-badge").Click();
+        // The browser runs no script tag of rendered markup: the helper that places the popup is defined through eval.
+        Assert.Contains(host.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("window.baserowStateBadgeHelpers"));
         state.FindAll(".status-popup .rz-badge").First(b => b.TextContent == "Running").Click();
         Assert.Equal(2, status?.Id);
         Assert.Equal("Running", state.Find(".rz-badge").TextContent);
@@ -111,6 +126,7 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
             .Add(x => x.ValueSelector, c => c.Id).Add(x => x.OnSelectionChanged, c => customer = c));
         Assert.Equal("Keine Auswahl", link.Find(".rz-badge").TextContent);
         link.Find(".rz-badge").Click();
+        Assert.Contains(host.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("window.linkRowBadgeHelpers"));
         Assert.Equal(["Acme Corp", "Globex"], link.FindAll(".linkrow-popup .rz-badge").Select(b => b.TextContent));
         link.FindAll(".linkrow-popup .rz-badge").First(b => b.TextContent == "Globex").Click();
         Assert.Equal(2, customer?.Id);

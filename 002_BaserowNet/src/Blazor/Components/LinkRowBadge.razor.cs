@@ -22,7 +22,8 @@ namespace Baserow.Net.Blazor.Components
         private string popupDirectionClass = "";
         /// <summary>
         /// Tracks open state locally, because the popup can also be closed by SelectItem; both
-        /// paths must reset this flag.
+        /// paths must reset this flag. A click outside closes the popup without resetting it, so
+        /// TogglePopup asks the popup's own state too.
         /// </summary>
         private bool isPopupOpen = false;
 
@@ -38,7 +39,7 @@ namespace Baserow.Net.Blazor.Components
         {
             if (popup != null)
             {
-                if (isPopupOpen)
+                if (isPopupOpen && popup.IsOpen)
                 {
                     await popup.CloseAsync();
                     isPopupOpen = false;
@@ -66,6 +67,7 @@ namespace Baserow.Net.Blazor.Components
             try
             {
                 // Use JavaScript to get the actual window height and badge position
+                await JSRuntime.InvokeVoidAsync("eval", HelperScript);
                 bool shouldOpenUpwards = await JSRuntime.InvokeAsync<bool>(
                     "linkRowBadgeHelpers.hasSpaceBelow",
                     itemBadge.Element
@@ -200,9 +202,12 @@ namespace Baserow.Net.Blazor.Components
 </style>
 
 ");
-            // This script is emitted by every badge instance, and each one reassigns the same
-            // global object. The 250 here must match the max-height in the style above.
-            builder.AddMarkupContent(25, @"<script>
+        }
+
+        // Blazor does not run script tags in rendered markup, so every badge instance defines
+        // the helper through eval before calling it, and each one reassigns the same global
+        // object. The 250 here must match the max-height in the style above.
+        private const string HelperScript = @"
     window.linkRowBadgeHelpers = {
         hasSpaceBelow: function(element) {
             if (!element) return true;
@@ -212,8 +217,7 @@ namespace Baserow.Net.Blazor.Components
             return spaceBelow >= popupHeight;
         }
     };
-</script>");
-        }
+";
 
         private void RenderPopupContent(RenderTreeBuilder builder)
         {

@@ -154,8 +154,8 @@ namespace Baserow.Net.Blazor.Components
         private void DownloadFile(string url, string name)
         {
             // forceLoad makes the browser request the URL itself instead of routing it inside the
-            // app.
-            Navigation.NavigateTo($"{url}?dl={name}", forceLoad: true);
+            // app. The name is escaped and joins a query that the URL already has.
+            Navigation.NavigateTo($"{url}{(url.Contains('?') ? '&' : '?')}dl={Uri.EscapeDataString(name ?? string.Empty)}", forceLoad: true);
         }
 
         /// <summary>

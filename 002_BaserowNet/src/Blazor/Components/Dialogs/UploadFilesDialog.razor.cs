@@ -299,7 +299,7 @@ namespace Baserow.Net.Blazor.Components.Dialogs
                 column.OpenComponent<RadzenCard>(121);
                 column.AddComponentParameter(122, "Style", "position: relative; border: 1px solid var(--rz-border-color); padding: 1rem; cursor: pointer;");
                 // The whole card opens the file in a new tab. The download icon inside it has its
-                // own click handler.
+                // own click handler, and its click does not reach the card.
                 column.AddComponentParameter(123, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenFileInNewTab(file.Url)));
                 column.AddAttribute(124, "ChildContent", (RenderFragment)(card =>
                 {
@@ -331,6 +331,7 @@ namespace Baserow.Net.Blazor.Components.Dialogs
                     card.AddComponentParameter(146, "Icon", "download");
                     card.AddComponentParameter(147, "Style", "position: absolute; top: 0.5rem; right: 0.5rem; color: var(--rz-primary); font-size: 1.25rem;");
                     card.AddComponentParameter(148, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DownloadFile(file.Url, file.VisibleName)));
+                    card.AddEventStopPropagationAttribute(149, "onclick", true);
                     card.CloseComponent();
                 }));
                 column.CloseComponent();
@@ -410,6 +411,7 @@ namespace Baserow.Net.Blazor.Components.Dialogs
             }
 
             isUploading = true;
+            var uploadedFiles = selectedFiles;
             // Statuses are rebuilt from scratch for each run, one entry per file, in selection
             // order.
             fileUploadStatus.Clear();
@@ -491,6 +493,8 @@ namespace Baserow.Net.Blazor.Components.Dialogs
 
             // Zeige "Erfolgreich hochgeladen" für 3 Sekunden an
             await Task.Delay(3000);
+            // A new selection or a new run during the delay keeps its files and statuses.
+            if (isUploading || !ReferenceEquals(selectedFiles, uploadedFiles)) return;
             fileUploadStatus.Clear();
 
             // Upload-Komponente zurücksetzen
@@ -509,8 +513,8 @@ namespace Baserow.Net.Blazor.Components.Dialogs
             {
                 // Bestehende Datei löschen
                 Console.WriteLine($"[Upload] Datei mit Namen '{filename}' existiert bereits. Entferne alte Version.");
-                // RemoveExistingFileAsync logs its own errors and swallows them. The upload below
-                // runs even when the removal failed.
+                // RemoveExistingFileAsync logs its errors and rethrows them, so a failed removal
+                // stops this upload.
                 await RemoveExistingFileAsync(existingFile);
 
                 NotificationService.Notify(new NotificationMessage
@@ -606,6 +610,7 @@ namespace Baserow.Net.Blazor.Components.Dialogs
             catch (Exception ex)
             {
                 Console.WriteLine($"[Upload] Fehler beim Entfernen der existierenden Datei: {ex.Message}");
+                throw;
             }
         }
 
@@ -741,8 +746,9 @@ namespace Baserow.Net.Blazor.Components.Dialogs
         private void DownloadFile(string url, string name)
         {
             // forceLoad makes the browser request the URL directly instead of routing inside the
-            // app. The name is escaped, so "a b.pdf" is sent as "dl=a%20b.pdf".
-            Navigation.NavigateTo($"{url}?dl={Uri.EscapeDataString(name ?? string.Empty)}", forceLoad: true);
+            // app. The name is escaped, so "a b.pdf" is sent as "dl=a%20b.pdf", and joins a query
+            // that the URL already has.
+            Navigation.NavigateTo($"{url}{(url.Contains('?') ? '&' : '?')}dl={Uri.EscapeDataString(name ?? string.Empty)}", forceLoad: true);
         }
 
         /// <summary>
