@@ -49,6 +49,14 @@ public class LayoutTests(StandIn server) : IClassFixture<StandIn>
         cut.WaitForAssertion(() => Assert.Contains("/software-base.css", cut.Find("#radzen-theme-link").GetAttribute("href")), AuthTests.Wait);
         Assert.NotNull(cut.Find("button[title='Zu dunklem Theme wechseln']"));
         Assert.Equal(Convert.ToBase64String("software"u8.ToArray()), host.LocalStorage["baserow_auth_app_theme"]);
+
+        // Once the shell is gone, a change of the signed-in user no longer reaches it.
+        int DisplayNameReads() => host.JSInterop.Invocations["localStorage.getItem"].Count(i => (string?)i.Arguments[0] == "baserow_auth_user_display_name");
+        var reads = DisplayNameReads();
+        await host.DisposeComponentsAsync();
+        await host.Renderer.Dispatcher.InvokeAsync(() => host.Auth.AddClaimAsync("tenant", "north"));   // as a page of the app would
+        await Task.Delay(500);
+        Assert.Equal(reads, DisplayNameReads());
     }
 
     [Fact]

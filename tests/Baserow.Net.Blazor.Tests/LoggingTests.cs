@@ -46,12 +46,15 @@ public class LoggingTests(StandIn server) : IClassFixture<StandIn>
         await log.LogAsync(LogLevel.Information, "Test", "second entry");
         using var host = new BlazorHost(server.BaseUrl);   // the same browser after a reload
         foreach (var (key, value) in before.LocalStorage) host.LocalStorage[key] = value;
+        await Task.Delay(20);
+        await host.Services.GetRequiredService<LoggingCoordinator>().LogAsync(LogLevel.Information, "Test", "third entry");   // logged before any read
 
         var viewer = host.Render<LogViewer>();
         var messages = viewer.FindAll("tr.rz-data-row").Select(r => r.TextContent).ToList();
-        Assert.Equal(2, messages.Count);
-        Assert.Contains("second entry", messages[0]);
-        Assert.Contains("first entry", messages[1]);
+        Assert.Equal(3, messages.Count);
+        Assert.Contains("third entry", messages[0]);
+        Assert.Contains("second entry", messages[1]);
+        Assert.Contains("first entry", messages[2]);
 
         var page = host.Render<LoggingTestComponent>();
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test Warning")).Click());

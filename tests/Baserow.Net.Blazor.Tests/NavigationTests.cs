@@ -72,6 +72,9 @@ public class NavigationTests(StandIn server) : IClassFixture<StandIn>
         Type Map(string name) => name == "customers" ? typeof(CustomersView) : null!;
         var mapped = host.Render<TableRouter>(p => p.Add(x => x.DatabaseId, 1).Add(x => x.TableId, 1).Add(x => x.ComponentMapper, Map));
         mapped.WaitForElement(".customers-view", AuthTests.Wait);
+        var view = mapped.FindComponent<CustomersView>().Instance;
+        await Task.Delay(1000);   // the table is loaded once: a second load would make the view anew
+        Assert.Same(view, mapped.FindComponent<CustomersView>().Instance);
         var fallback = host.Render<TableRouter>(p => p.Add(x => x.DatabaseId, 1).Add(x => x.TableId, 7).Add(x => x.ComponentMapper, Map));
         fallback.WaitForAssertion(() => Assert.Contains("Tabelle 7", fallback.Find(".rz-alert").TextContent), AuthTests.Wait);
 

@@ -257,6 +257,7 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
     /// Recomputed whenever the authentication state changes.
     /// </summary>
     private bool isAdmin;
+    private AuthenticationStateChangedHandler? authenticationStateChanged;
 
     /// <summary>
     /// Responsive Styles für Header, Sidebar und Side Dialog
@@ -711,8 +712,8 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
         currentTheme = AppThemeService.CurrentTheme;
         ThemeService.SetTheme(currentTheme);
 
-        // Subscribe to authentication state changes
-        AuthenticationStateProvider.AuthenticationStateChanged += async (task) =>
+        // Subscribe to authentication state changes; Dispose removes the handler again.
+        authenticationStateChanged = async (task) =>
         {
             // Re-reads the principal on every login or logout and recomputes admin and display
             // name, so the settings menu and profile caption follow the new user without a reload.
@@ -721,6 +722,7 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
             userDisplayName = await GetUserDisplayName();
             StateHasChanged();
         };
+        AuthenticationStateProvider.AuthenticationStateChanged += authenticationStateChanged;
 
         await base.OnInitializedAsync();
     }
@@ -751,8 +753,9 @@ public class BaserowLayoutWrapper : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        // Without this the service would keep calling StateHasChanged on a disposed instance.
+        // Without this the services would keep calling StateHasChanged on a disposed instance.
         AppThemeService.OnThemeChanged -= OnThemeChanged;
+        AuthenticationStateProvider.AuthenticationStateChanged -= authenticationStateChanged;
     }
 
     /// <summary>

@@ -28,6 +28,7 @@ public class TableRouter : ComponentBase
     [Inject] private ITableRoutingService TableRoutingService { get; set; } = null!;
 
     private bool isLoading = true;
+    private int? loadedTableId;
     private Type? targetComponent;
     private Dictionary<string, object?>? componentParameters;
 
@@ -94,8 +95,9 @@ public class TableRouter : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         // Skips the reload while a load is running, or after initialization redirected to login,
-        // which leaves isLoading true.
-        if (!isLoading)
+        // which leaves isLoading true. The first call comes right after initialization has
+        // loaded the same table, so only a changed TableId loads again.
+        if (!isLoading && TableId != loadedTableId)
         {
             await LoadTargetComponent();
         }
@@ -106,6 +108,7 @@ public class TableRouter : ComponentBase
         // Clears the previous table's component so a changed TableId never shows the stale view
         // while loading.
         isLoading = true;
+        loadedTableId = TableId;
         targetComponent = null;
         componentParameters = null;
 

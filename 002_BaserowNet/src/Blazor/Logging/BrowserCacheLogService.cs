@@ -37,8 +37,8 @@ namespace Baserow.Net.Blazor.Logging
         /// </summary>
         public async Task<List<LogEntry>> GetLogsAsync()
         {
-            // Storage is read only while the memory list is empty. After adding a log first, older
-            // stored logs are never loaded, and the next save overwrites them.
+            // Storage is read only while the memory list is empty. AddLogAsync reads it the same
+            // way first, so the next save keeps the older stored logs.
             if (_cachedLogs.Count == 0)
             {
                 await LoadFromBrowserStorageAsync();
@@ -52,6 +52,11 @@ namespace Baserow.Net.Blazor.Logging
         /// </summary>
         public async Task AddLogAsync(LogLevel level, string source, string message, Exception exception = null, string user = "Unknown")
         {
+            if (_cachedLogs.Count == 0)
+            {
+                await LoadFromBrowserStorageAsync();
+            }
+
             var logEntry = new LogEntry
             {
                 Id = _nextId++,

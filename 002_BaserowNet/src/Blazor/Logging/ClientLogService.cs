@@ -36,12 +36,14 @@ namespace Baserow.Net.Blazor.Logging
         }
 
         /// <summary>
-        /// The eval defines the JS helpers once per instance. If eval throws, the flag stays false
-        /// and the next call tries again.
+        /// The eval defines the JS helpers once per instance. The flag is set before the first
+        /// await, so a call made meanwhile does not load the stored logs a second time. If eval
+        /// throws, the flag is reset and the next call tries again.
         /// </summary>
         public async Task InitializeAsync()
         {
             if (isStorageInitialized) return;
+            isStorageInitialized = true;
 
             try 
             {
@@ -93,9 +95,7 @@ namespace Baserow.Net.Blazor.Logging
                     }
                 };
             ");
-                // This is set before loading, so a failed load is not repeated and does not re-run
-                // the eval.
-                isStorageInitialized = true;
+                // A failed load is not repeated and does not re-run the eval.
 
                 // Load existing logs from SessionStorage
                 await LoadRecentLogsFromStorageAsync();
@@ -103,6 +103,7 @@ namespace Baserow.Net.Blazor.Logging
             catch (Exception ex)
             {
                 // If JS interop fails (e.g. during prerendering), we just stay in memory
+                isStorageInitialized = false;
                 Console.Error.WriteLine("Failed to initialize browser logging: " + ex.Message);
             }
         }

@@ -357,13 +357,13 @@ public class LoginPage : ComponentBase
 
     private async Task HandleLogin()
     {
-        if (EnableLogging)
-            await LoggingCoordinator.LogAsync(LogLevel.Information, "Login", $"Login-Versuch gestartet für E-Mail: {loginModel.Email}");
-        
         // IsLoading is set before the first await so the busy state shows during the request.
         // ErrorMessage is cleared so an old message does not stay visible.
         loginModel.IsLoading = true;
         loginModel.ErrorMessage = null;
+
+        if (EnableLogging)
+            await LoggingCoordinator.LogAsync(LogLevel.Information, "Login", $"Login-Versuch gestartet für E-Mail: {loginModel.Email}");
 
         try
         {
