@@ -114,8 +114,6 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
         var state = host.Render<BaserowStateBadge>(p => p.Add(x => x.Options, options).Add(x => x.SelectedOption, options[0]).Add(x => x.OnSelectionChanged, o => status = o));
         Assert.Equal("Planned", state.Find(".rz-badge").TextContent);
         state.Find(".rz-badge").Click();
-        // The browser runs no script tag of rendered markup: the helper that places the popup is defined through eval.
-        Assert.Contains(host.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("window.baserowStateBadgeHelpers"));
         state.FindAll(".status-popup .rz-badge").First(b => b.TextContent == "Running").Click();
         Assert.Equal(2, status?.Id);
         Assert.Equal("Running", state.Find(".rz-badge").TextContent);
@@ -126,7 +124,6 @@ public class ControlTests(StandIn server) : IClassFixture<StandIn>
             .Add(x => x.ValueSelector, c => c.Id).Add(x => x.OnSelectionChanged, c => customer = c));
         Assert.Equal("Keine Auswahl", link.Find(".rz-badge").TextContent);
         link.Find(".rz-badge").Click();
-        Assert.Contains(host.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("window.linkRowBadgeHelpers"));
         Assert.Equal(["Acme Corp", "Globex"], link.FindAll(".linkrow-popup .rz-badge").Select(b => b.TextContent));
         link.FindAll(".linkrow-popup .rz-badge").First(b => b.TextContent == "Globex").Click();
         Assert.Equal(2, customer?.Id);

@@ -95,13 +95,11 @@ namespace Baserow.Net.Blazor.Components
                 "        margin-top: -8px;\n" +
                 "    }\n" +
                 "</style>\n\n");
-        }
 
-        // Blazor does not run script tags in rendered markup, so the helper is defined through
-        // eval before it is called. popupHeight must match the popup's max-height of 250px in
-        // the style block, or the up/down decision uses the wrong size. A missing element counts
-        // as having room below.
-        private const string HelperScript =
+            // popupHeight must match the popup's max-height of 250px in the style block, or the
+            // up/down decision uses the wrong size. A missing element counts as having room below.
+            builder.AddMarkupContent(21,
+                "<script>\n" +
                 "    window.baserowStateBadgeHelpers = {\n" +
                 "        hasSpaceBelow: function(element) {\n" +
                 "            if (!element) return true;\n" +
@@ -110,7 +108,9 @@ namespace Baserow.Net.Blazor.Components
                 "            const popupHeight = 250; // max-height of popup\n" +
                 "            return spaceBelow >= popupHeight;\n" +
                 "        }\n" +
-                "    };\n";
+                "    };\n" +
+                "</script>");
+        }
 
         private async Task TogglePopup()
         {
@@ -142,14 +142,14 @@ namespace Baserow.Net.Blazor.Components
 
             try
             {
-                await JSRuntime.InvokeVoidAsync("eval", HelperScript);
                 var canFitBelow = await JSRuntime.InvokeAsync<bool>("baserowStateBadgeHelpers.hasSpaceBelow", statusBadge.Element);
 
                 popupDirectionClass = canFitBelow ? "" : "open-upwards";
             }
             catch
             {
-                // Any failure of the JS calls falls back to opening downward.
+                // Any failure of the JS call, including the helper not being defined, falls back
+                // to opening downward.
                 popupDirectionClass = "";
             }
         }

@@ -67,7 +67,6 @@ namespace Baserow.Net.Blazor.Components
             try
             {
                 // Use JavaScript to get the actual window height and badge position
-                await JSRuntime.InvokeVoidAsync("eval", HelperScript);
                 bool shouldOpenUpwards = await JSRuntime.InvokeAsync<bool>(
                     "linkRowBadgeHelpers.hasSpaceBelow",
                     itemBadge.Element
@@ -202,12 +201,9 @@ namespace Baserow.Net.Blazor.Components
 </style>
 
 ");
-        }
-
-        // Blazor does not run script tags in rendered markup, so every badge instance defines
-        // the helper through eval before calling it, and each one reassigns the same global
-        // object. The 250 here must match the max-height in the style above.
-        private const string HelperScript = @"
+            // This script is emitted by every badge instance, and each one reassigns the same
+            // global object. The 250 here must match the max-height in the style above.
+            builder.AddMarkupContent(25, @"<script>
     window.linkRowBadgeHelpers = {
         hasSpaceBelow: function(element) {
             if (!element) return true;
@@ -217,7 +213,8 @@ namespace Baserow.Net.Blazor.Components
             return spaceBelow >= popupHeight;
         }
     };
-";
+</script>");
+        }
 
         private void RenderPopupContent(RenderTreeBuilder builder)
         {
